@@ -274,7 +274,7 @@ namespace Renlerio.MSAx.Web.Integrator
                {
                   string salesOrderNumber = salesHeader.SalesNumber;
                   row[postQueryQuery.Name] = salesOrderNumber;
-                  // The key has the form "number:entityType", for example "SO-001:ExpOrder".
+                  // The key has the form "number:entityType", for example "SO-001:SalesOrder".
                   // GetConfigurationXml splits it on ':' and treats part 0 as the configuration id
                   // and part 1 as the type.
                   row[keyColumnName] = salesOrderNumber + ":" + entityType; // GetConfigurationXml uses this to return saved config, so append the entity type to it
@@ -456,8 +456,8 @@ namespace Renlerio.MSAx.Web.Integrator
          }
       }
       #endregion
-      private string salesOrder => MSAxConfigurableType.ExpOrder.ToString();
-      private string salesQuote => MSAxConfigurableType.ExpQuote.ToString();
+      private string salesOrder => MSAxConfigurableType.SalesOrder.ToString();
+      private string salesQuote => MSAxConfigurableType.SalesQuotation.ToString();
 
       public IEnumerable<string> GetConfigurableEntities()
       {
@@ -728,11 +728,11 @@ namespace Renlerio.MSAx.Web.Integrator
             {
                switch (PropertyCache.GetCacheValue<MPC.Common.Integration.MSAx.MSAxConfigurableType>("EntityType"))
                {
-                  case MPC.Common.Integration.MSAx.MSAxConfigurableType.ExpQuote:
-                     retVal.Type = MPC.Common.Integration.MSAx.MSAxConfigurableType.ExpQuote;
+                  case MPC.Common.Integration.MSAx.MSAxConfigurableType.SalesQuotation:
+                     retVal.Type = MPC.Common.Integration.MSAx.MSAxConfigurableType.SalesQuotation;
                      break;
-                  case MPC.Common.Integration.MSAx.MSAxConfigurableType.ExpOrder:
-                     retVal.Type = MPC.Common.Integration.MSAx.MSAxConfigurableType.ExpOrder;
+                  case MPC.Common.Integration.MSAx.MSAxConfigurableType.SalesOrder:
+                     retVal.Type = MPC.Common.Integration.MSAx.MSAxConfigurableType.SalesOrder;
                      break;
                   case MPC.Common.Integration.MSAx.MSAxConfigurableType.ExpConfigurationItem:
                      retVal.Type = MPC.Common.Integration.MSAx.MSAxConfigurableType.ExpConfigurationItem;
@@ -1323,7 +1323,7 @@ namespace Renlerio.MSAx.Web.Integrator
          
          if (DynamicServiceContext.AxIdentifier.AxVersion == MPC.Common.Integration.MSAx.MSAxVersion.AX2012)
          {            
-            string lineType = axSalesOrder.ObjectType == MSAxConfigurableType.ExpOrder ? "SalesLine" : "SalesQuotationLine";
+            string lineType = axSalesOrder.ObjectType == MSAxConfigurableType.SalesOrder ? "SalesLine" : "SalesQuotationLine";
             axLines = axSalesOrder[lineType].DynamicValueList.Cast<MSAxEntity>().ToList();
          }
          else
@@ -1358,8 +1358,8 @@ namespace Renlerio.MSAx.Web.Integrator
          // Need to setup the MSAXEntity Context variables to know how to save the changed entities back to Ax using the data bridge below
          DynamicServiceContext.AxDataBridge.MarkSalesEntityForUpdate(axSalesObj);
 
-         string lineType = axSalesObj.ObjectType == MSAxConfigurableType.ExpOrder ? "SalesLine" : "SalesQuotationLine";
-         MSAxConfigurableType entityType = axSalesObj.ObjectType == MSAxConfigurableType.ExpOrder ? MSAxConfigurableType.SalesOrderLine : MSAxConfigurableType.SalesQuotationLine;
+         string lineType = axSalesObj.ObjectType == MSAxConfigurableType.SalesOrder ? "SalesLine" : "SalesQuotationLine";
+         MSAxConfigurableType entityType = axSalesObj.ObjectType == MSAxConfigurableType.SalesOrder ? MSAxConfigurableType.SalesOrderLine : MSAxConfigurableType.SalesQuotationLine;
 
          List<MSAxEntity> axLines = null;
          if (AxIdentifier.AxVersion == MPC.Common.Integration.MSAx.MSAxVersion.AX2012)

@@ -317,10 +317,10 @@ namespace Renlerio.MSAx.Web.Integrator
       // Any behavior other than the two named ones falls back to rewriting every line number.
       switch (AxSettings.AxLineNumberBehavior)
       {
-        case AxLineNumberBehavior.KeepUnchanged:
+        case AxLineNumberBehavior.PreserveLineNumbers:
           LineNumberBehaviorUtility.PreserveLineNumbers<Ax2009LineNumberInfo>(lines, (string) null);
           break;
-        case AxLineNumberBehavior.PreserveChildAssemblyItems:
+        case AxLineNumberBehavior.PreserveNestedLineNumbers:
           LineNumberBehaviorUtility.PreserveNestedLineNumbers<Ax2009LineNumberInfo>(lines);
           break;
         default:

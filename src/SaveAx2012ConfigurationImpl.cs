@@ -8,6 +8,7 @@ using Renlerio.Common.Utility;
 using Renlerio.Core.Utility;
 using Renlerio.Core.Utility.Collections;
 using Renlerio.MPC.Common.Integration;
+using Renlerio.MPC.Common.Integration.MSAx;
 using Renlerio.MPC.Common.Integration.MSAx.Configuration;
 using Renlerio.MPC.Common.Integration.MSAx.Service.DataContracts;
 using Renlerio.MPC.Common.Integration.PropertyMappings.Objects;
@@ -18,6 +19,7 @@ using Renlerio.MSAx.Core.Sdk;
 using Renlerio.MSAx.Core.Sdk.Ax2012;
 using Renlerio.MSAx.Core.Workers;
 using Renlerio.MSAx.Web.WebsiteUtilities;
+using Renlerio.MPC.Utilities.DynamicServiceProxy;
 
 namespace Renlerio.MSAx.Web.Integrator
 {
@@ -84,7 +86,7 @@ namespace Renlerio.MSAx.Web.Integrator
                     salesEntity = AxUtility.GetEntityById(DynamicServiceContext, EntityIdentifier.Id);
                 else
                 {
-                    salesEntity = AxProxiesManager.GetDefaultEntityInstance(DynamicServiceContext, MSAxConfigurableType.Quote);
+                    salesEntity = AxProxiesManager.GetDefaultEntityInstance(DynamicServiceContext, MSAxConfigurableType.SalesQuotation);
                     // A new default entity starts with an emptied line collection, so the only
                     // lines it gets are the ones produced from this configuration.
                     salesEntity.MakeValueEmptyInstance(DynamicServiceContext.AxDataBridge.LineItemPropertyName);
@@ -220,13 +222,13 @@ namespace Renlerio.MSAx.Web.Integrator
                 // Only an empty PurchOrderFormNum and an empty InventSiteId get the company
                 // defaults; values already on the header are kept. Mapped host header properties
                 // are applied after these defaults.
-                if (EntityIdentifier.Type == MSAxConfigurableType.Quote)
+                if (EntityIdentifier.Type == MSAxConfigurableType.SalesQuotation)
                 {
                     //Add in InventSiteId if this is available, only choose default configuration if it doesn't have one already set order level
-                    string inventSiteId = CompanySettings.GetDefaultValue(MSAxConfigurableType.Quote, "InventSiteId");
+                    string inventSiteId = CompanySettings.GetDefaultValue(MSAxConfigurableType.SalesQuotation, "InventSiteId");
                     // NOTE: we are purposely NOT using fetching the header field value from the XML, because
                     // that may use the company setting and won't exist in the xml \hostheader section anyway...
-                    string xmlPurchOrderNo = CompanySettings.GetDefaultValue(MSAxConfigurableType.Quote, "PurchOrderFormNum");
+                    string xmlPurchOrderNo = CompanySettings.GetDefaultValue(MSAxConfigurableType.SalesQuotation, "PurchOrderFormNum");
 
                     if (salesEntity.Properties.Contains("PurchOrderFormNum")) // this will not exist if it is a purch order
                     {
@@ -245,7 +247,7 @@ namespace Renlerio.MSAx.Web.Integrator
                     if (!string.IsNullOrEmpty(inventSiteId) && string.IsNullOrEmpty(salesEntity.Properties["InventSiteId"]?.ToString()))
                         salesEntity.Properties["InventSiteId"] = inventSiteId;
 
-                    CaseInsensitiveDictionary<string> hostHeaderMappedProps = getHeaderMappedProperties(MSAxConfigurableType.Quote, _xmlConfiguration);
+                    CaseInsensitiveDictionary<string> hostHeaderMappedProps = getHeaderMappedProperties(MSAxConfigurableType.SalesQuotation, _xmlConfiguration);
 
                     AxMappedPropertyRegistry.SetDynamicMappedProperties(salesEntity, hostHeaderMappedProps);
                 }
@@ -356,12 +358,12 @@ namespace Renlerio.MSAx.Web.Integrator
                     }
 
                     // record the success status
-                    DynamicServiceContext.AddProcessedRecord(salesEntity, EntityIdentifier.Id, ExpAxResultType.SUCCESS);
+                    DynamicServiceContext.AddProcessedRecord(salesEntity, EntityIdentifier.Id, ExpAxResultType.Success);
                 }
                 else
                 {
                     // ONLY case this will occur is if we're merging a config into an existing order, so we still need to make sure we record the success status
-                    DynamicServiceContext.AddProcessedRecord(salesEntity, EntityIdentifier.Id, ExpAxResultType.SUCCESS);
+                    DynamicServiceContext.AddProcessedRecord(salesEntity, EntityIdentifier.Id, ExpAxResultType.Success);
                 }
 
                 // This also fires when the early return above did not run, such as after the
@@ -464,13 +466,13 @@ namespace Renlerio.MSAx.Web.Integrator
             // Any unrecognized setting falls back to rewriting all line numbers.
             switch (AxSettings.AxLineNumberBehavior)
             {
-                case AxLineNumberBehavior.PreserveAll:
+                case AxLineNumberBehavior.PreserveLineNumbers:
                     LineNumberBehaviorUtility.PreserveLineNumbers(allLines);
                     break;
-                case AxLineNumberBehavior.PreserveMain:
+                case AxLineNumberBehavior.PreserveNestedLineNumbers:
                     LineNumberBehaviorUtility.PreserveNestedLineNumbers(allLines);
                     break;
-                case AxLineNumberBehavior.PreserveNone:
+                case AxLineNumberBehavior.RewriteLineNumbers:
                 default:
                     LineNumberBehaviorUtility.RewriteLineNumbers(allLines);
                     break;
@@ -496,13 +498,13 @@ namespace Renlerio.MSAx.Web.Integrator
 
                 // Prospective quotes and prospective orders read their mappings under the
                 // ProjectQuote usage type, while other types use an empty usage type.
-                if (entityType == MSAxConfigurableType.ProspectiveQuote || entityType == MSAxConfigurableType.ProspectiveSalesOrder)
+                if (entityType == MSAxConfigurableType.ProjectQuotation || entityType == MSAxConfigurableType.ProjectOrder)
                     usageType = "ProjectQuote";
 
                 getMappings(entityType, props, seriesId, doc, txnTypeName, usageType);
 
                 // for quotes and sales orders, there also needs to be a companion call to look for a "Quote" usageType
-                if (entityType == MSAxConfigurableType.Quote || entityType == MSAxConfigurableType.SalesOrder)
+                if (entityType == MSAxConfigurableType.SalesQuotation || entityType == MSAxConfigurableType.SalesOrder)
                     getMappings(entityType, props, seriesId, doc, txnTypeName, "Quote");
             }
 

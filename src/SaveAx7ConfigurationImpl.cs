@@ -190,7 +190,7 @@ namespace Renlerio.MSAx.Web.Integrator
                 }
                 else
                 {
-                    string defaultShippingSiteId = CompanySettings.GetDefaultValue(MSAxConfigurableType.SalesQuote, "InventSiteId");
+                    string defaultShippingSiteId = CompanySettings.GetDefaultValue(MSAxConfigurableType.SalesQuotation, "InventSiteId");
                     salesHeaderDynEntity.Properties["DefaultShippingSiteId"] = defaultShippingSiteId;
                     // Only quotes get their delivery properties flagged here; lines of both types
                     // are flagged just before the save.
@@ -386,7 +386,7 @@ namespace Renlerio.MSAx.Web.Integrator
 
                 // Project documents use the "ProjectQuote" usage type; all others use an empty
                 // one.
-                if (entityType == MSAxConfigurableType.ProjectQuote || entityType == MSAxConfigurableType.ProjectOrder)
+                if (entityType == MSAxConfigurableType.ProjectQuotation || entityType == MSAxConfigurableType.ProjectOrder)
                 {
                     salesLineType = "ProjectQuote";
                 }
@@ -394,7 +394,7 @@ namespace Renlerio.MSAx.Web.Integrator
                 getMappings(entityType, props, seriesId, headerDoc, salesType, salesLineType);
 
                 // For sales quotes, get the quote mappings as well and overwrite any conflicts
-                if (entityType == MSAxConfigurableType.SalesQuote || entityType == MSAxConfigurableType.SalesQuoteLine)
+                if (entityType == MSAxConfigurableType.SalesQuotation || entityType == MSAxConfigurableType.SalesQuotationLine)
                 {
                     getMappings(entityType, props, seriesId, headerDoc, salesType, "Quote");
                 }
@@ -420,11 +420,11 @@ namespace Renlerio.MSAx.Web.Integrator
                     Log.WriteDiagIf(TraceLevel.Verbose, () => String.Format("Found/setting mapped {0} property {1}: {2} = \"{3}\"\r\n", entityType, mp.SourcePropID.GetPropNameOnly(), usedPropId, mappedPropElem.Value), "Found Mapped Prop");
                     props[usedPropId] = mappedPropElem.Value;
                 }
-                else if (mp.MissingBehavior == MissingBehavior.Default)
+                else if (mp.MissingBehavior == MissingBehavior.UseDefaultValue)
                 {
                     props[usedPropId] = mp.DefaultValue;
                 }
-                else if (mp.MissingBehavior == MissingBehavior.Error)
+                else if (mp.MissingBehavior == MissingBehavior.ReturnError)
                 {
                     Log.Write(string.Format("Did not find {0} mapped property value {1} in host header and mapping is set to \"Error\" when missing.", entityType, usedPropId), "Mapped Prop Not Found");
                 }
