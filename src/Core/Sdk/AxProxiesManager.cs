@@ -43,7 +43,7 @@ namespace Renlerio.MSAx.Core.Sdk
             case MSAxConfigurableType.SystemUser: return ax7 ? _ax7SystemUser : _systemUser;
             case MSAxConfigurableType.PersonUser: return ax7 ? _ax7PersonUser : _personUser;
             default:
-               return _types.FirstOrDefault(t => t.Type == type) ?? throw new MSAxIntegratorException($"No AX entity is known for {type}.");
+               return _types.FirstOrDefault(t => t.Type == type) ?? new MSAxEntityType(type, type.ToString(), true, new string[0]);
          }
       }
 
