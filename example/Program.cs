@@ -47,6 +47,19 @@ internal static class Program
       var context = new WebIntegratorExecutionContext();
       context.MessageChannels.MessageSent += (s, e) => Console.WriteLine($"  [{e.MessageType}] {e.FuncGetMessage()}");
 
+      try
+      {
+         return Run(words, options, context);
+      }
+      catch (Exception e)
+      {
+         Console.WriteLine("Failed: " + e.Message);
+         return 1;
+      }
+   }
+
+   private static int Run(List<string> words, Dictionary<string, string> options, WebIntegratorExecutionContext context)
+   {
       using (var integrator = new MSAxIntegrator(context))
       {
          string verb = words[0];
