@@ -47,7 +47,6 @@ namespace Renlerio.MSAx.Core
       {
          var plan = new ExecutionPlan<T>(method, uri, body);
          if (notFoundIsNull) plan.ExpectedCodes = _okOrNotFound;
-         OnRequest(method, uri);
          Client.Execute(plan);
          try
          {
@@ -58,8 +57,6 @@ namespace Renlerio.MSAx.Core
             throw e.InnerException;
          }
       }
-
-      protected virtual void OnRequest(HttpMethod method, FluentUri uri) { }
 
       /// <summary>Called for each entity read from AX.</summary>
       internal virtual void OnRead(MSAxEntity entity) { }

@@ -1,8 +1,7 @@
 using System;
-using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Renlerio.Common.Messaging;
-using Renlerio.MPC.Common.Network.WebClients;
+using Renlerio.MPC.Common.Integration;
 using Renlerio.MPC.Utilities.DynamicServiceProxy;
 using Renlerio.MSAx.Core.Entities;
 
@@ -25,7 +24,19 @@ namespace Renlerio.MSAx.Core.Sdk.Ax7
 
       public event EventHandler<MessageSentEventArgs> ChannelMessageSent;
 
-      protected override void OnRequest(HttpMethod method, FluentUri uri) =>
+      public override string GetConfigXml()
+      {
+         SendDataServiceMessage();
+         return base.GetConfigXml();
+      }
+
+      public override void SaveConfigurationXml(string xmlConfiguration, SaveType saveType)
+      {
+         SendDataServiceMessage();
+         base.SaveConfigurationXml(xmlConfiguration, saveType);
+      }
+
+      private void SendDataServiceMessage() =>
          ChannelMessageSent?.Invoke(this, new MessageSentEventArgs(MessageType.Information,
             () => $"Using the Dynamics 365 for Finance and Operations data service at {Context.AxIdentifier.GetRootWebServiceUrl()}.",
             1, MessageHandling.OncePerRun, "Ax7DataService"));

@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Renlerio.MPC.Common.Integration;
+using Renlerio.MPC.Common.Integration.MSAx;
+using Renlerio.MPC.Common.StateManagement;
+using Renlerio.MSAx.Core;
+using Renlerio.MSAx.Core.Config;
+using Renlerio.MSAx.Web.Integrator;
+using Xunit;
+
+namespace Tests
+{
+   public class SaveTests : AxTest
+   {
+      private static SaveProcessFlags Flags(MSAxVersion version) =>
+         version == MSAxVersion.AX2009 ? SaveProcessFlags.UpdateExisting | SaveProcessFlags.ValidateBomAndRoutes
+         : version == MSAxVersion.AX2012 ? SaveProcessFlags.UpdateExisting | SaveProcessFlags.CreateXmlIfNeeded
+         : SaveProcessFlags.CompleteAxRecord | SaveProcessFlags.CreateBOMRoutes;
+
+      /// <summary>Saves the configuration in progress through the host's user state, as the host does.</summary>
+      private System.Collections.Generic.List<Renlerio.MPC.Common.Integration.MSAx.Service.DataContracts.ExpAxProcessedRecordResult> SaveAx(MSAxVersion version, string file, SaveType saveType = SaveType.Standard)
+      {
+         MSAxIntegrator integrator = Connected(MSAxConfigurableType.SalesOrder, "SO-0001");
+         UserState state = UserState.Get(true);
+         state.CompatEngineGraph.XmlConfiguration = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file));
+         state.SaveContext = new SaveContext { LineItemId = 0, SaveType = saveType };
+         return integrator.SaveAxConfiguration(Flags(version)).ToList();
+      }
+
+      private JObject[] Lines() => Ax.Rows("SalesOrderLines?$filter=SalesOrderNumber eq 'SO-0001'").ToArray();
+
+      private static string Numbering(JObject[] lines, MSAxVersion version) => string.Join(" ", lines
+         .OrderBy(l => (decimal)l[version == MSAxVersion.AX7 ? "Exp_orderindex" : "LineNum"])
+         .Select(l => $"{l["ItemId"]}={(decimal)l[version == MSAxVersion.AX7 ? "Exp_orderindex" : "LineNum"]:0.##}"));
+
+      [Theory]
+      [InlineData(MSAxVersion.AX2009)]
+      [InlineData(MSAxVersion.AX2012)]
+      [InlineData(MSAxVersion.AX7)]
+      public void SaveAx_WritesLinesAndXml_ThenReplacesOnlyThisConfigurationsLines(MSAxVersion version)
+      {
+         UseAxForAdmin(version);
+         Assert.NotEmpty(SaveAx(version, "cabinet.config.xml"));
+
+         JObject[] lines = Lines();
+         Assert.Equal("MANUAL=1 FRAME=2 DOOR=3 HINGE=4 PANEL=5", Numbering(lines, version));
+         JObject frame = lines.Single(l => (string)l["ItemId"] == "FRAME");
+         Assert.Equal(1, (int)frame["Exp_linenumber"]);
+         Assert.Equal("BOM-SO-0001-1-R1", (string)frame["BOMId"]);
+         Assert.Equal("2.1", (string)lines.Single(l => (string)l["ItemId"] == "HINGE")["Exp_nestedlinenumber"]);
+         Assert.Contains("REQ-42", NewIntegrator().Load(new LoadParameters { ConnectParameters = Connection(MSAxConfigurableType.SalesOrder, "SO-0001") }) is FullXmlLoadResult r ? r.ConfigurationXml : null);
+
+         UseAxForAdmin(version);
+         SaveAx(version, "cabinet-changed.config.xml");
+
+         lines = Lines();
+         Assert.Equal(new[] { "DOOR", "FRAME", "MANUAL", "PANEL" }, lines.Select(l => (string)l["ItemId"]).OrderBy(i => i));
+         JObject changed = lines.Single(l => (string)l["ItemId"] == "FRAME");
+         Assert.Equal(3m, (decimal)changed["SalesQty"]);
+         Assert.Equal((string)frame["InventTransId"], (string)changed["InventTransId"]);
+      }
+
+      [Theory]
+      [InlineData(AxLineNumberBehavior.RewriteLineNumbers, "MANUAL=1 FRAME=2 DOOR=3 HINGE=4 PANEL=5")]
+      [InlineData(AxLineNumberBehavior.PreserveLineNumbers, "MANUAL=1 PANEL=2 FRAME=3 DOOR=4 HINGE=5")]
+      [InlineData(AxLineNumberBehavior.PreserveNestedLineNumbers, "MANUAL=1 PANEL=2 FRAME=3 DOOR=4 HINGE=4.01")]
+      public void SaveAx_NumbersLinesByTheChosenBehavior(AxLineNumberBehavior behavior, string expected)
+      {
+         UseAx(MSAxVersion.AX2012, lines: behavior);
+         SaveAx(MSAxVersion.AX2012, "cabinet.config.xml");
+
+         Assert.Equal(expected, Numbering(Lines(), MSAxVersion.AX2012));
+      }
+
+      [Fact]
+      public void SaveAx_UnknownItem_FailsNamingItAndWritesNoLines()
+      {
+         UseAxForAdmin(MSAxVersion.AX2012);
+
+         var e = Assert.Throws<MSAxIntegratorException>(() => SaveAx(MSAxVersion.AX2012, "unknown-item.config.xml"));
+
+         Assert.Contains("GADGET", e.Message);
+         Assert.Equal(2, Lines().Length);
+      }
+
+      [Theory]
+      [InlineData("draft.config.xml", SaveType.Standard)]
+      [InlineData("cabinet.config.xml", SaveType.SaveConfigurationOnly)]
+      public void SaveAx_DraftOrConfigurationOnly_StoresTheXmlOnly(string file, SaveType saveType)
+      {
+         UseAx(MSAxVersion.AX7);
+         SaveAx(MSAxVersion.AX7, file, saveType);
+
+         Assert.Equal(2, Lines().Length);
+         Assert.Equal(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file)), Connected(MSAxConfigurableType.SalesOrder, "SO-0001").LoadConfiguration());
+      }
+
+      [Fact]
+      public void Save_AbortedByExtension_WritesNoLines()
+      {
+         UseAx(MSAxVersion.AX7);
+         var context = new WebIntegratorExecutionContext { Extension = new AbortingExtension() };
+         var parameters = new SaveParameters
+         {
+            ConnectParameters = Connection(MSAxConfigurableType.SalesOrder, "SO-0001"),
+            ConfigurationXml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cabinet.config.xml")),
+            SaveContext = new SaveContext()
+         };
+
+         Assert.False(NewIntegrator(context).Save(parameters).Succeeded);
+         Assert.Equal(2, Lines().Length);
+      }
+
+      private class AbortingExtension : AxWebIntegratorExtensionBase
+      {
+         public override void BeforeSaveToAx(AxContext context, string configXml, ref bool abort) => abort = true;
+      }
+   }
+}
