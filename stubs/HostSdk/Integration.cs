@@ -125,7 +125,6 @@ namespace Renlerio.MPC.Common.Integration
       }
 
       public WebIntegratorExecutionContext ExecContext { get; }
-      public bool HasFeature(WebIntegratorFeature feature) => _features.Contains(feature);
       protected void RegisterFeature(WebIntegratorFeature feature) => _features.Add(feature);
 
       public abstract string IntegrationSystem { get; }

@@ -91,22 +91,9 @@ namespace Renlerio.Core.Utility
       }
    }
 
-   /// <summary>GZip compression with base64 text.</summary>
+   /// <summary>GZip-compressed text in base64.</summary>
    public static class CompressionUtil
    {
-      public static string CompressToBase64(string text)
-      {
-         using (var output = new MemoryStream())
-         {
-            using (var gzip = new GZipStream(output, CompressionMode.Compress))
-            {
-               byte[] bytes = Encoding.UTF8.GetBytes(text);
-               gzip.Write(bytes, 0, bytes.Length);
-            }
-            return Convert.ToBase64String(output.ToArray());
-         }
-      }
-
       public static bool DecompressFromBase64(string base64, out string text)
       {
          try
