@@ -31,9 +31,11 @@ namespace Tests
 
       private JObject[] Lines() => Ax.Rows("SalesOrderLines?$filter=SalesOrderNumber eq 'SO-0001'").ToArray();
 
-      private static string Numbering(JObject[] lines, MSAxVersion version) => string.Join(" ", lines
-         .OrderBy(l => (decimal)l[version == MSAxVersion.AX7 ? "Exp_orderindex" : "LineNum"])
-         .Select(l => $"{l["ItemId"]}={(decimal)l[version == MSAxVersion.AX7 ? "Exp_orderindex" : "LineNum"]:0.##}"));
+      private static string Numbering(JObject[] lines, MSAxVersion version)
+      {
+         string field = version == MSAxVersion.AX7 ? "Exp_orderindex" : "LineNum";
+         return string.Join(" ", lines.OrderBy(l => (decimal)l[field]).Select(l => $"{l["ItemId"]}={(decimal)l[field]:0.##}"));
+      }
 
       [Theory]
       [InlineData(MSAxVersion.AX2009)]

@@ -67,16 +67,18 @@ namespace Renlerio.MSAx.Core
       /// <summary>The saved configuration XML of the document, decompressed, or null.</summary>
       public virtual string GetConfigXml()
       {
-         MSAxEntity config = AxProxiesManager.GetEntity(Context, MSAxConfigurableType.ExpConfiguration, EntityIdentifier.Id, EntityIdentifier.Type.ToString());
+         MSAxEntity config = GetConfigEntity();
          string xml = config?["ConfigXml"]?.Value as string;
          if (AxUtility.IsBase64(xml)) CompressionUtil.DecompressFromBase64(xml, out xml);
          return xml;
       }
 
+      private MSAxEntity GetConfigEntity() => AxProxiesManager.GetEntity(Context, MSAxConfigurableType.ExpConfiguration, EntityIdentifier.Id, EntityIdentifier.Type.ToString());
+
       /// <summary>Writes the document's ExpConfigurations record.</summary>
       public virtual void SaveConfigurationXml(string xmlConfiguration, SaveType saveType)
       {
-         MSAxEntity config = AxProxiesManager.GetEntity(Context, MSAxConfigurableType.ExpConfiguration, EntityIdentifier.Id, EntityIdentifier.Type.ToString());
+         MSAxEntity config = GetConfigEntity();
          if (config == null)
          {
             config = AxProxiesManager.GetDefaultEntityInstance(Context, MSAxConfigurableType.ExpConfiguration);

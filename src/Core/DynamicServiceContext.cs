@@ -76,7 +76,7 @@ namespace Renlerio.MSAx.Core
       /// <summary>The bearer header of the service account's sign-in, or null.</summary>
       public string ServiceAccountOAuthHeader => BearerHeader(GetServiceAuthCredentials());
 
-      public string UsedOAuthHeader => string.IsNullOrEmpty(OAuthHeader) ? ServiceAccountOAuthHeader : OAuthHeader;
+      public string UsedOAuthHeader => OAuthHeader is string header && header.Length > 0 ? header : ServiceAccountOAuthHeader;
 
       private static string BearerHeader(IAuthCredential credential)
       {

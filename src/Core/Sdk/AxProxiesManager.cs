@@ -75,7 +75,7 @@ namespace Renlerio.MSAx.Core.Sdk
       public static MSAxEntity GetDefaultEntityInstance(IDynamicServiceContext context, MSAxConfigurableType type)
       {
          var entity = new MSAxEntity(GetEntityType(context, type), true);
-         if (GetEntityType(context, type).CompanySpecific) entity.Properties["dataAreaId"] = context.AxIdentifier.Company.Name;
+         if (entity.EntityType.CompanySpecific) entity.Properties["dataAreaId"] = context.AxIdentifier.Company.Name;
          context.AxDataBridge.OnCreated(entity);
          return entity;
       }
