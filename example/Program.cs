@@ -19,7 +19,7 @@ internal static class Program
    private const string Usage = @"usage: Example VERB [ARGS] [--ax AX2009|AX2012|AX7] [--user NAME] [--worker ID] [--company ID] [--lines RewriteLineNumbers|PreserveLineNumbers|PreserveNestedLineNumbers]
   info                                   what the integrator offers
   query TEXT                             ExecuteQuery(TEXT)
-  load TYPE NUMBER                       the saved configuration of a SalesOrder or SalesQuotation
+  load TYPE NUMBER [--context yes]       the saved configuration of a SalesOrder or SalesQuotation (and the context)
   picker TYPE [PAGES] [--filter TEXT]    the config picker's pages
   config NUMBER:TYPE                     a saved configuration picked by key
   context TYPE NUMBER                    the configurator context

@@ -112,9 +112,9 @@ namespace Tests
          };
 
       /// <summary>An integrator connected to the document (or to none), as the host connects it.</summary>
-      protected MSAxIntegrator Connected(MSAxConfigurableType type = MSAxConfigurableType.None, string id = null)
+      protected MSAxIntegrator Connected(MSAxConfigurableType type = MSAxConfigurableType.None, string id = null, WebIntegratorExecutionContext context = null)
       {
-         MSAxIntegrator integrator = NewIntegrator();
+         MSAxIntegrator integrator = NewIntegrator(context);
          Assert.True(integrator.Connect(Connection(type, id)), "Connect");
          return integrator;
       }

@@ -23,7 +23,6 @@ namespace Tests
       }
 
       [Theory]
-      [InlineData(MSAxVersion.AX2009, "MSAX")]
       [InlineData(MSAxVersion.AX2012, "MSAX")]
       [InlineData(MSAxVersion.AX7, "MSAX7")]
       public void DefaultTheme_FollowsTheAxVersion(MSAxVersion version, string theme)

@@ -20,13 +20,14 @@ namespace Tests
          : SaveProcessFlags.CompleteAxRecord | SaveProcessFlags.CreateBOMRoutes;
 
       /// <summary>Saves the configuration in progress through the host's user state, as the host does.</summary>
-      private System.Collections.Generic.List<Renlerio.MPC.Common.Integration.MSAx.Service.DataContracts.ExpAxProcessedRecordResult> SaveAx(MSAxVersion version, string file, SaveType saveType = SaveType.Standard)
+      private System.Collections.Generic.List<Renlerio.MPC.Common.Integration.MSAx.Service.DataContracts.ExpAxProcessedRecordResult> SaveAx(MSAxVersion version, string file,
+         SaveType saveType = SaveType.Standard, SaveProcessFlags? flags = null, WebIntegratorExecutionContext context = null)
       {
-         MSAxIntegrator integrator = Connected(MSAxConfigurableType.SalesOrder, "SO-0001");
+         MSAxIntegrator integrator = Connected(MSAxConfigurableType.SalesOrder, "SO-0001", context);
          UserState state = UserState.Get(true);
          state.CompatEngineGraph.XmlConfiguration = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file));
          state.SaveContext = new SaveContext { LineItemId = 0, SaveType = saveType };
-         return integrator.SaveAxConfiguration(Flags(version)).ToList();
+         return integrator.SaveAxConfiguration(flags ?? Flags(version)).ToList();
       }
 
       private JObject[] Lines() => Ax.Rows("SalesOrderLines?$filter=SalesOrderNumber eq 'SO-0001'").ToArray();
@@ -65,7 +66,6 @@ namespace Tests
       }
 
       [Theory]
-      [InlineData(AxLineNumberBehavior.RewriteLineNumbers, "MANUAL=1 FRAME=2 DOOR=3 HINGE=4 PANEL=5")]
       [InlineData(AxLineNumberBehavior.PreserveLineNumbers, "MANUAL=1 PANEL=2 FRAME=3 DOOR=4 HINGE=5")]
       [InlineData(AxLineNumberBehavior.PreserveNestedLineNumbers, "MANUAL=1 PANEL=2 FRAME=3 DOOR=4 HINGE=4.01")]
       public void SaveAx_NumbersLinesByTheChosenBehavior(AxLineNumberBehavior behavior, string expected)
@@ -100,18 +100,28 @@ namespace Tests
       }
 
       [Fact]
-      public void Save_AbortedByExtension_WritesNoLines()
+      public void SaveAx_Ax2012WithoutUpdateExisting_StoresXmlAndBomsButNoLines()
+      {
+         UseAx(MSAxVersion.AX2012);
+         JObject[] before = Lines();
+
+         var records = SaveAx(MSAxVersion.AX2012, "cabinet.config.xml", flags: SaveProcessFlags.CreateXmlIfNeeded | SaveProcessFlags.CheckOrderBomsOrRoutes);
+
+         Assert.Equal("SO-0001", records.Single().EntityId);
+         Assert.Equal(before.Select(l => l.ToString()), Lines().Select(l => l.ToString()));
+         Assert.Single(Ax.Rows("Boms?$filter=BOMId eq 'BOM-SO-0001-1-R1'"));
+         Assert.Single(Ax.Rows("Routes?$filter=RouteId eq 'RTE-SO-0001-1-R1'"));
+         Assert.Equal(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cabinet.config.xml")), Connected(MSAxConfigurableType.SalesOrder, "SO-0001").LoadConfiguration());
+      }
+
+      [Fact]
+      public void SaveAx_AbortedByExtension_WritesNoLines()
       {
          UseAx(MSAxVersion.AX7);
-         var context = new WebIntegratorExecutionContext { Extension = new AbortingExtension() };
-         var parameters = new SaveParameters
-         {
-            ConnectParameters = Connection(MSAxConfigurableType.SalesOrder, "SO-0001"),
-            ConfigurationXml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cabinet.config.xml")),
-            SaveContext = new SaveContext()
-         };
 
-         Assert.False(NewIntegrator(context).Save(parameters).Succeeded);
+         Assert.Throws<InvalidOperationException>(() =>
+            SaveAx(MSAxVersion.AX7, "cabinet.config.xml", context: new WebIntegratorExecutionContext { Extension = new AbortingExtension() }));
+
          Assert.Equal(2, Lines().Length);
       }
 

@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
-# Builds the tests and the AX stand-in, runs the tests under Mono and ends with "N passed, N failed".
+# Builds the tests, the AX stand-in and the example, runs the tests under Mono and ends with "N passed, N failed".
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
 dotnet build tests -c Debug -nologo -v q -clp:ErrorsOnly
 dotnet build stubs/AxServer -c Debug -nologo -v q -clp:ErrorsOnly
+dotnet build example -c Debug -nologo -v q -clp:ErrorsOnly
 
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 set +e

@@ -95,8 +95,7 @@ static class Program
                 return 0;
             }));
         int skip = Int("$skip") ?? 0;
-        int? top = Int("$top");
-        var list = result.Skip(skip).Take(top ?? int.MaxValue).ToList();
+        var list = result.Skip(skip).ToList();
 
         var m = Regex.Match(ctx.Request.Headers["Prefer"] ?? "", @"odata\.maxpagesize\s*=\s*(\d+)", RegexOptions.IgnoreCase);
         int size = m.Success ? int.Parse(m.Groups[1].Value) : 0;
@@ -104,8 +103,7 @@ static class Program
         var body = new JObject { ["value"] = new JArray(list.Take(more ? size : list.Count).Select(e => Project(e, select))) };
         if (more)
         {
-            var parts = query.Where(p => p.Key != "$skip" && p.Key != "$top").Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)).ToList();
-            if (top.HasValue) parts.Add("$top=" + (top.Value - size));
+            var parts = query.Where(p => p.Key != "$skip").Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)).ToList();
             parts.Add("$skip=" + (skip + size));
             body["@odata.nextLink"] = baseUrl + "data/" + Uri.EscapeDataString(setName) + "?" + string.Join("&", parts);
         }
@@ -194,7 +192,7 @@ static class Program
     }
 }
 
-// $filter: clauses "Field eq|ne value" joined by and/or (and binds tighter) with parentheses; '*' in quoted values is a wildcard.
+// $filter: clauses "Field eq value" joined by and/or (and binds tighter) with parentheses; '*' in quoted values is a wildcard.
 class Filter
 {
     List<(string Text, bool Quoted)> toks;
@@ -227,10 +225,8 @@ class Filter
         var field = Next();
         var op = Next().Text.ToLowerInvariant();
         var v = Next();
-        if (field.Quoted || (op != "eq" && op != "ne")) throw new BadRequest("Expected 'Field eq|ne value' in $filter");
-        string value = !v.Quoted && v.Text.Equals("null", StringComparison.OrdinalIgnoreCase) ? null : v.Text;
-        var pattern = value == null ? null : new Regex("^" + Regex.Escape(value).Replace(@"\*", ".*") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        Pred test = e => Program.Str(e[field.Text]) is string s ? value != null && pattern.IsMatch(s) : value == null;
-        return op == "eq" ? test : e => !test(e);
+        if (field.Quoted || op != "eq") throw new BadRequest("Expected 'Field eq value' in $filter");
+        var pattern = new Regex("^" + Regex.Escape(v.Text).Replace(@"\*", ".*") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        return e => Program.Str(e[field.Text]) is string s && pattern.IsMatch(s);
     }
 }

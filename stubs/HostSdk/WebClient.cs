@@ -92,8 +92,7 @@ namespace Renlerio.MPC.Common.Network.WebClients
 {
    public class WebApiException : Exception
    {
-      public WebApiException(HttpStatusCode status, string message) : base($"{(int)status} {status}: {message}") { StatusCode = status; }
-      public HttpStatusCode StatusCode { get; }
+      public WebApiException(HttpStatusCode status, string message) : base($"{(int)status} {status}: {message}") { }
    }
 
    /// <summary>A relative or absolute address with query parameters added one by one.</summary>
@@ -118,12 +117,11 @@ namespace Renlerio.MPC.Common.Network.WebClients
    {
       public WebApiClientOptions(Uri baseUri, HttpMessageHandler handler, int maxConcurrentExecutions)
       {
-         BaseUri = baseUri; Handler = handler; MaxConcurrentExecutions = maxConcurrentExecutions;
+         BaseUri = baseUri; Handler = handler;
       }
 
       public Uri BaseUri { get; }
       public HttpMessageHandler Handler { get; }
-      public int MaxConcurrentExecutions { get; }
    }
 
    public interface IExecutionPlan
