@@ -111,6 +111,9 @@ namespace Tests
             AuthCredentials = new UserNamePasswordCredential(user ?? (AxSettings.AxVersion == MSAxVersion.AX7 ? "admin@contoso.com" : "admin"), "secret")
          };
 
+      /// <summary>A configuration XML file copied beside the tests from example/.</summary>
+      protected static string ConfigXml(string file) => File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file));
+
       /// <summary>An integrator connected to the document (or to none), as the host connects it.</summary>
       protected MSAxIntegrator Connected(MSAxConfigurableType type = MSAxConfigurableType.None, string id = null, WebIntegratorExecutionContext context = null)
       {

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Renlerio.MPC.Common.Integration;
 using Renlerio.MPC.Common.Integration.MSAx;
@@ -15,8 +14,7 @@ namespace Tests
       {
          UseAx(MSAxVersion.AX7);
          MSAxIntegrator integrator = Connected(MSAxConfigurableType.SalesOrder, "SO-0004");
-         Renlerio.MPC.Common.StateManagement.UserState.Get(true).CompatEngineGraph.XmlConfiguration =
-            File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cabinet.config.xml"));
+         Renlerio.MPC.Common.StateManagement.UserState.Get(true).CompatEngineGraph.XmlConfiguration = ConfigXml("cabinet.config.xml");
          integrator.SaveAxConfiguration(SaveProcessFlags.CompleteAxRecord);
          Assert.Empty(Ax.Rows("Boms"));
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Renlerio.MPC.Common.Integration;
@@ -25,7 +24,7 @@ namespace Tests
       {
          MSAxIntegrator integrator = Connected(MSAxConfigurableType.SalesOrder, "SO-0001", context);
          UserState state = UserState.Get(true);
-         state.CompatEngineGraph.XmlConfiguration = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file));
+         state.CompatEngineGraph.XmlConfiguration = ConfigXml(file);
          state.SaveContext = new SaveContext { LineItemId = 0, SaveType = saveType };
          return integrator.SaveAxConfiguration(flags ?? Flags(version)).ToList();
       }
@@ -96,7 +95,7 @@ namespace Tests
          SaveAx(MSAxVersion.AX7, file, saveType);
 
          Assert.Equal(2, Lines().Length);
-         Assert.Equal(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file)), Connected(MSAxConfigurableType.SalesOrder, "SO-0001").LoadConfiguration());
+         Assert.Equal(ConfigXml(file), Connected(MSAxConfigurableType.SalesOrder, "SO-0001").LoadConfiguration());
       }
 
       [Fact]
@@ -111,7 +110,7 @@ namespace Tests
          Assert.Equal(before.Select(l => l.ToString()), Lines().Select(l => l.ToString()));
          Assert.Single(Ax.Rows("Boms?$filter=BOMId eq 'BOM-SO-0001-1-R1'"));
          Assert.Single(Ax.Rows("Routes?$filter=RouteId eq 'RTE-SO-0001-1-R1'"));
-         Assert.Equal(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cabinet.config.xml")), Connected(MSAxConfigurableType.SalesOrder, "SO-0001").LoadConfiguration());
+         Assert.Equal(ConfigXml("cabinet.config.xml"), Connected(MSAxConfigurableType.SalesOrder, "SO-0001").LoadConfiguration());
       }
 
       [Fact]
