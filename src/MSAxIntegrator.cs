@@ -256,16 +256,26 @@ namespace Renlerio.MSAx.Web.Integrator
                , null, 5) //<-- Specify a maximum number of concurrent executions
             , new BearerTokenAuthStrategy(() => DynamicServiceContext.UsedOAuthHeader));
 
+         // The source position after each header read, since headers are read ahead in chunks.
+         var sourcePositions = new Dictionary<ExpSalesHeader, int>();
+
          // Lazy pipeline: headers stream from enumerateExpSalesHeaders and are filtered by
-         // configuration existence. Take below stops pulling once the page is full, so source
+         // configuration existence. Take below stops pulling one header after the page is full, so source
          // requests stop early too.
          IEnumerable<ExpSalesHeader> configExistence = queryConfigurationExistence(client, entityType
                                                                                    , enumerateExpSalesHeaders(), sourceRecordPageSize);
 
          // We start at the beginning on each call to enable MPC to reorder sorted data set in-memory before displaying the page.
          // The appropriate paging token (if paging is to occur!) can be tracked as the starting point for each call.
-         foreach (ExpSalesHeader salesHeader in configExistence.Take(query.RecordsPerPage))
+         foreach (ExpSalesHeader salesHeader in configExistence.Take(query.RecordsPerPage + 1))
          {
+            // A header beyond the page only tells that more data exists.
+            if (data.Rows.Count == query.RecordsPerPage)
+            {
+               moreDataExists = true;
+               break;
+            }
+
             DataRow row = data.NewRow();
 
             foreach (var postQueryQuery in query.Columns)
@@ -293,10 +303,12 @@ namespace Renlerio.MSAx.Web.Integrator
             }
 
             data.Rows.Add(row);
+            // The next page starts after the last header shown.
+            (pagingData ??= new Dictionary<int, int>())[query.Page + 1] = sourcePositions[salesHeader];
          }
 
          // moreDataExists is captured by the local iterator and ends up false only if the source
-         // was read to its last page during this call.
+         // was read to its last page during this call without a header beyond this page.
          return (moreDataExists, pagingData);
 
          // Local iterator that builds the OData URI from the requested columns, criteria and sort.
@@ -363,9 +375,8 @@ namespace Renlerio.MSAx.Web.Integrator
                int nextPage = query.Page + 1;
                if (moreDataExists)
                {
-                  // The offset for the next page starts at the current skip value and advances
-                  // with every header yielded below. If enumeration stops early, the stored offset
-                  // is exactly where this page's consumption ended.
+                  // The offset for the next page starts at the current skip value; populateRows
+                  // moves it past each header that it shows.
                   pagingData ??= new Dictionary<int, int>();
                   pagingData[nextPage] = startOfNextPage;  // Results on Next Page will start after this number of records 
                                                            //     (for which we don't know the keys becaues we are limited to an OData Query Result)
@@ -379,10 +390,7 @@ namespace Renlerio.MSAx.Web.Integrator
                   // positions.
                   startOfNextPage++;
 
-                  if (pagingData != null)
-                  {
-                     pagingData[nextPage] = startOfNextPage;
-                  }
+                  sourcePositions[ExpHeader] = startOfNextPage;
 
                   yield return ExpHeader;
                }
@@ -943,6 +951,8 @@ namespace Renlerio.MSAx.Web.Integrator
          {
             // Perform any required connection
             Connect(parameters.ConnectParameters);
+            // A connection that could not be initialized fails the load.
+            initState(null, true);
 
             string xmlConfiguration = LoadConfiguration();
             
@@ -980,7 +990,7 @@ namespace Renlerio.MSAx.Web.Integrator
             catch (Exception e)
             {
                Log.WriteException(e, "Error connecting to the AX instance.\r\n"
-                  + $"Unable to create AX Proxy instance.\r\n\tAX URL:      {AxIdentifier.GetRootWebServiceUrl()}\r\n\tCompany: {AxIdentifier.Company.Name}\r\n");
+                  + $"Unable to create AX Proxy instance.\r\n\tAX URL:      {DynamicServiceContext?.AxIdentifier.GetRootWebServiceUrl()}\r\n\tCompany: {DynamicServiceContext?.AxIdentifier.Company.Name}\r\n");
 
                return false;
             }
@@ -1405,7 +1415,8 @@ namespace Renlerio.MSAx.Web.Integrator
             createBomsResult = Core.CreateBomsResult.Error;
          }
         
-         foreach (Core.Entities.AxAssembly item in worker.AssemblyItems)
+         // Without a loaded configuration there is no worker and no assembly to report.
+         foreach (Core.Entities.AxAssembly item in worker?.AssemblyItems ?? Enumerable.Empty<Core.Entities.AxAssembly>())
          {
             Core.CreateBomsResponse result = new Core.CreateBomsResponse();
             result.ItemId = item.ItemId;

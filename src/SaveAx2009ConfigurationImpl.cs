@@ -365,10 +365,10 @@ namespace Renlerio.MSAx.Web.Integrator
         if (xelement != null)
         {
           Log.WriteDiagIf(1, (Func<string>) (() => string.Format("Found/setting mapped {0} property {1}: {2} = \"{3}\"\r\n", (object) entityType, (object) mp.SourcePropID.GetPropNameOnly(), (object) usedPropId, (object) xelement.Value)), "Found Mapped Prop");
-          props.Add(usedPropId, xelement.Value);
+          props[usedPropId] = xelement.Value;
         }
         else if (mp.MissingBehavior == MissingBehavior.UseDefaultValue)
-          props.Add(usedPropId, mp.DefaultValue);
+          props[usedPropId] = mp.DefaultValue;
         else if (mp.MissingBehavior == MissingBehavior.ReturnError)
           Log.Write(string.Format("Did not find {0} mapped property value {1} in host header and mapping is set to \"Error\" when missing.", (object) entityType, (object) usedPropId), "Mapped Prop Not Found");
       }

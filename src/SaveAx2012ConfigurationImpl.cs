@@ -527,7 +527,7 @@ namespace Renlerio.MSAx.Web.Integrator
                 {
                     Log.WriteDiagIf(DebugLevel.General, () => $"Found/setting mapped {entityType} property {mp.SourcePropID.GetPropNameOnly()}: {usedPropId} = \"{mappedPropElem.Value}\"\r\n", "Found Mapped Prop");
 
-                    props.Add(usedPropId, mappedPropElem.Value);
+                    props[usedPropId] = mappedPropElem.Value;
                 }
                 else
                 {
@@ -535,7 +535,7 @@ namespace Renlerio.MSAx.Web.Integrator
                     switch (mp.MissingBehavior)
                     {
                         case MissingBehavior.UseDefaultValue:
-                            props.Add(usedPropId, mp.DefaultValue);
+                            props[usedPropId] = mp.DefaultValue;
                             break;
                         case MissingBehavior.Skip:
                             Log.Write($"Did not find {entityType} mapped property value {usedPropId} in host header and mapping is set to \"Skip\" when missing.", "Mapped Prop Not Found");

@@ -31,5 +31,15 @@ namespace Tests
          var line = Ax.Rows("SalesOrderLines?$filter=SalesOrderNumber eq 'SO-0004' and ItemId eq 'FRAME'").Single();
          Assert.Equal(((string)bom["BOMId"], (string)route["RouteId"]), ((string)line["BOMId"], (string)line["RouteId"]));
       }
+
+      [Fact]
+      public void CreateBomRoutes_WithoutASavedConfiguration_ReportsNoAssembly()
+      {
+         UseAx(MSAxVersion.AX7);
+         MSAxIntegrator integrator = Connected(MSAxConfigurableType.SalesOrder, "SO-0002");
+
+         Assert.Empty(integrator.CreateBomRoutes(new Renlerio.MSAx.Core.Entities.CreateBomInfo[0]));
+         Assert.Empty(Ax.Rows("Boms"));
+      }
    }
 }

@@ -59,19 +59,20 @@ namespace Tests
       }
 
       [Fact]
-      public void Picker_SecondPage_ContinuesAfterTheFirst()
+      public void Picker_NextPages_ContinueAfterTheLastOrderShown()
       {
          UseAx(MSAxVersion.AX7);
          MSAxIntegrator integrator = Connected();
          SimpleQueryResponse first = integrator.RetrieveConfigurableEntityRows(Query(integrator, "SalesOrder"));
 
          SimpleQueryResponse second = integrator.RetrieveConfigurableEntityRows(Query(integrator, "SalesOrder", 2, first.PagingToken));
+         SimpleQueryResponse third = integrator.RetrieveConfigurableEntityRows(Query(integrator, "SalesOrder", 3, second.PagingToken));
 
-         // Page 2 starts after the source headers that page 1 read and reads the source to its end.
-         Assert.NotEmpty(Numbers(second));
-         Assert.Empty(Numbers(second).Intersect(Numbers(first)));
-         Assert.Equal(ConfiguredOrders().Where(k => string.CompareOrdinal(k, "SO-0011") < 0), Numbers(second));
-         Assert.False(second.MoreDataExists);
+         // Page 1 read 50 source headers ahead, page 2 reads the source to its end and still has one left over.
+         Assert.Equal(ConfiguredOrders().Skip(25).Take(25), Numbers(second));
+         Assert.True(second.MoreDataExists);
+         Assert.Equal(new[] { "SO-0001:SalesOrder" }, Numbers(third));
+         Assert.False(third.MoreDataExists);
       }
 
       [Fact]

@@ -20,9 +20,10 @@ namespace Tests
 
       /// <summary>Saves the configuration in progress through the host's user state, as the host does.</summary>
       private System.Collections.Generic.List<Renlerio.MPC.Common.Integration.MSAx.Service.DataContracts.ExpAxProcessedRecordResult> SaveAx(MSAxVersion version, string file,
-         SaveType saveType = SaveType.Standard, SaveProcessFlags? flags = null, WebIntegratorExecutionContext context = null)
+         SaveType saveType = SaveType.Standard, SaveProcessFlags? flags = null, WebIntegratorExecutionContext context = null,
+         MSAxConfigurableType type = MSAxConfigurableType.SalesOrder, string id = "SO-0001")
       {
-         MSAxIntegrator integrator = Connected(MSAxConfigurableType.SalesOrder, "SO-0001", context);
+         MSAxIntegrator integrator = Connected(type, id, context);
          UserState state = UserState.Get(true);
          state.CompatEngineGraph.XmlConfiguration = ConfigXml(file);
          state.SaveContext = new SaveContext { LineItemId = 0, SaveType = saveType };
@@ -111,6 +112,18 @@ namespace Tests
          Assert.Single(Ax.Rows("Boms?$filter=BOMId eq 'BOM-SO-0001-1-R1'"));
          Assert.Single(Ax.Rows("Routes?$filter=RouteId eq 'RTE-SO-0001-1-R1'"));
          Assert.Equal(ConfigXml("cabinet.config.xml"), Connected(MSAxConfigurableType.SalesOrder, "SO-0001").LoadConfiguration());
+      }
+
+      [Theory]
+      [InlineData(MSAxVersion.AX2009)]
+      [InlineData(MSAxVersion.AX2012)]
+      public void SaveAx_QuotationFieldMappedUnderGeneralAndQuoteUsage_IsSetOnTheHeader(MSAxVersion version)
+      {
+         UseAxForAdmin(version);
+
+         SaveAx(version, "cabinet.config.xml", type: MSAxConfigurableType.SalesQuotation, id: "QT-0002");
+
+         Assert.Equal("REQ-42", (string)Ax.Rows("ExpSalesQuotationHeaders?$filter=SalesQuotationNumber eq 'QT-0002'").Single()["CustomerRequisitionNumber"]);
       }
 
       [Fact]
