@@ -260,8 +260,8 @@ namespace Renlerio.MSAx.Web.Integrator
          var sourcePositions = new Dictionary<ExpSalesHeader, int>();
 
          // Lazy pipeline: headers stream from enumerateExpSalesHeaders and are filtered by
-         // configuration existence. Take below stops pulling one header after the page is full, so source
-         // requests stop early too.
+         // configuration existence. Take below stops pulling one header after the page is full,
+         // so source requests stop early too.
          IEnumerable<ExpSalesHeader> configExistence = queryConfigurationExistence(client, entityType
                                                                                    , enumerateExpSalesHeaders(), sourceRecordPageSize);
 
@@ -303,7 +303,9 @@ namespace Renlerio.MSAx.Web.Integrator
             }
 
             data.Rows.Add(row);
-            // The next page starts after the last header shown.
+            // The next page starts after the last header shown (the source is read ahead in
+            // chunks, so the iterator's own count runs past it). No key is known to resume from,
+            // because the OData query result gives none.
             (pagingData ??= new Dictionary<int, int>())[query.Page + 1] = sourcePositions[salesHeader];
          }
 
@@ -312,8 +314,8 @@ namespace Renlerio.MSAx.Web.Integrator
          return (moreDataExists, pagingData);
 
          // Local iterator that builds the OData URI from the requested columns, criteria and sort.
-         // It follows server next-page links until they run out and records, per next page, how
-         // many source records have been consumed.
+         // It follows server next-page links until they run out and records, per header, how
+         // many source records have been consumed up to and including it.
          IEnumerable<ExpSalesHeader> enumerateExpSalesHeaders()
          {
             FluentUri salesQuoteHeaderUri = new FluentUri("Exp" + entityType + "Headers")
@@ -371,16 +373,6 @@ namespace Renlerio.MSAx.Web.Integrator
                   salesQuoteHeaderUri = new FluentUri(esrHeaders.NextPage.AbsoluteUri);
                else
                   moreDataExists = false;
-
-               int nextPage = query.Page + 1;
-               if (moreDataExists)
-               {
-                  // The offset for the next page starts at the current skip value; populateRows
-                  // moves it past each header that it shows.
-                  pagingData ??= new Dictionary<int, int>();
-                  pagingData[nextPage] = startOfNextPage;  // Results on Next Page will start after this number of records 
-                                                           //     (for which we don't know the keys becaues we are limited to an OData Query Result)
-               }
 
                // Evaluate results
                foreach (var ExpHeader in esrHeaders.Values)
